@@ -1,5 +1,3 @@
-using Networmonitor.Configuracao;
-
 namespace Networmonitor.Models;
 
 /// <summary>Um alvo de monitoração em banco de dados, tal como persistido.</summary>
@@ -24,7 +22,7 @@ public sealed record DbMonitorConfig
     /// <summary>A senha já cifrada na origem (secreto do SO ou config na máquina) — nunca em texto claro.</summary>
     public string PasswordProtected { get; init; } = "";
 
-    public DbMonitorMode Mode { get; init; } = DbMonitorMode.Test;
+    public DbMonitorMode Mode { get; init; } = DbMonitorMode.Connection;
 
     public string Script { get; init; } = "";
 
@@ -50,7 +48,7 @@ public sealed record DbMonitorConfig
 
     public bool IsActive { get; init; } = true;
 
-    public HostStatus LastStatus { get; init; } = HostStatus.Unknown;
+    public HostStatus LastStatus { get; init; } = HostStatus.Desconhecido;
 
     public DateTime? LastCheckAt { get; init; }
 

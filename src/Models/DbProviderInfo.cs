@@ -1,5 +1,3 @@
-using Networmonitor.Configuracao;
-
 namespace Networmonitor.Models;
 
 /// <summary>Montagem de texto dos provedores: o nome exibido e a porta padrão de cada um.</summary>

@@ -75,7 +75,7 @@ public sealed class DbMonitorRepository
             RETURNING Id;
             """;
         PreencherCampos(cmd, cfg with { Name = nome });
-        cmd.Parameters.AddWithValue("$status", (int)HostStatus.Unknown);
+        cmd.Parameters.AddWithValue("$status", (int)HostStatus.Desconhecido);
 
         try
         {
@@ -131,8 +131,8 @@ public sealed class DbMonitorRepository
             """;
         PreencherCampos(cmd, cfg with { Name = nome, PasswordProtected = senha });
         cmd.Parameters.AddWithValue("$id", cfg.Id);
-        cmd.Parameters.AddWithValue("$desconhecido", (int)HostStatus.Unknown);
-        cmd.Parameters.AddWithValue("$inativo", (int)HostStatus.Inactive);
+        cmd.Parameters.AddWithValue("$desconhecido", (int)HostStatus.Desconhecido);
+        cmd.Parameters.AddWithValue("$inativo", (int)HostStatus.Inativo);
 
         try
         {
@@ -171,7 +171,7 @@ public sealed class DbMonitorRepository
             """;
         cmd.Parameters.AddWithValue("$id", id);
         cmd.Parameters.AddWithValue("$ativo", ativo ? 1 : 0);
-        cmd.Parameters.AddWithValue("$status", (int)(ativo ? HostStatus.Unknown : HostStatus.Inactive));
+        cmd.Parameters.AddWithValue("$status", (int)(ativo ? HostStatus.Desconhecido : HostStatus.Inativo));
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 

@@ -74,12 +74,12 @@ public static class DbMonitorValidator
     }
 
     /// <summary>
-    /// Confere o script, que é o que define se o modo faz sentido. No modo Ping não há script,
+    /// Confere o script, que é o que define se o modo faz sentido. No modo Conexão não há script,
     /// por isso aqui retorna null de cara nesse modo.
     /// </summary>
     public static string? ValidarScript(DbMonitorMode modo, string? script)
     {
-        if (modo == DbMonitorMode.Ping) return null;
+        if (modo == DbMonitorMode.Connection) return null;
         if (string.IsNullOrWhiteSpace(script)) return "O script é obrigatório neste modo.";
         // The length cap applies to every scripted mode, not only Count.
         if (script.Length > MaxScriptChars) return $"O script deve ter no máximo {MaxScriptChars} caracteres.";
