@@ -50,9 +50,10 @@ public sealed class DbCheckService
             else
                 lido = cmd.CommandText.Length == 0 ? null : await cmd.ExecuteScalarAsync(limite.Token).ConfigureAwait(false);
         }
-        catch (Exception) when (ct.IsCancellationRequested)
+        catch (Exception ex) when (ct.IsCancellationRequested)
         {
-            throw;
+            // O chamador cancelou: seja qual for a exceção do driver, sai como cancelamento.
+            throw new OperationCanceledException(ex.Message, ex, ct);
         }
         catch (Exception ex)
         {
