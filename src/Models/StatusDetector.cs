@@ -11,6 +11,14 @@ public sealed record HostCheckState(HostStatus PreviousStatus, int ConsecutiveFa
     /// because the record is immutable and each change creates a new one.
     /// </summary>
     public static HostCheckState Inicial { get; } = new(HostStatus.Desconhecido, 0);
+
+    /// <summary>
+    /// O status mostrado numa falha ainda dentro da tolerância: o anterior, ou Atenção quando o
+    /// anterior era Desconhecido ou Inativo.
+    /// </summary>
+    public HostStatus StatusNaTolerancia => PreviousStatus is HostStatus.Desconhecido or HostStatus.Inativo
+        ? HostStatus.Atencao
+        : PreviousStatus;
 }
 
 /// <summary>Resultado interpretado de um check: status definitivo e o que o motivou.</summary>

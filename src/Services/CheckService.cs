@@ -111,10 +111,7 @@ public sealed class CheckService
                 // Desconhecido and Inativo cannot hold a failure in the tolerance window, so
                 // Atencao is shown in their place. Example: with a limit of 3, the 2nd failure in
                 // a row shows "Sem acesso (2/3)" and keeps the earlier status.
-                var apoio = anterior.PreviousStatus is HostStatus.Desconhecido or HostStatus.Inativo
-                    ? HostStatus.Atencao
-                    : anterior.PreviousStatus;
-                return new CheckResult(apoio, media, $"{motivo} ({falhas}/{limite})", falhas,
+                return new CheckResult(anterior.StatusNaTolerancia, media, $"{motivo} ({falhas}/{limite})", falhas,
                     responderam, PingCount, tcpOk);
             }
 

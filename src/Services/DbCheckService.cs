@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.Diagnostics;
 using System.Globalization;
 using System.Net.Sockets;
@@ -92,11 +91,7 @@ public sealed class DbCheckService
         int limite = Math.Max(1, failuresToRed);
         if (falhas >= limite)
             return new DbCheckResult(HostStatus.SemAcesso, latencia, valor, mensagem, falhas, falhou);
-
-        var apoio = anterior.PreviousStatus is HostStatus.Desconhecido or HostStatus.Inativo
-            ? HostStatus.Atencao
-            : anterior.PreviousStatus;
-        return new DbCheckResult(apoio, latencia, valor, $"{mensagem} ({falhas}/{limite})", falhas, falhou);
+        return new DbCheckResult(anterior.StatusNaTolerancia, latencia, valor, $"{mensagem} ({falhas}/{limite})", falhas, falhou);
     }
 
     /// <summary>O número inteiro devolvido pelo script, ou nulo quando não é um.</summary>
