@@ -42,14 +42,23 @@ public sealed class Database
     public async Task<SqliteConnection> OpenAsync(CancellationToken ct = default)
     {
         var conn = new SqliteConnection(_connectionString);
-        await conn.OpenAsync(ct).ConfigureAwait(false);
-        await using (var cmd = conn.CreateCommand())
+        try
         {
-            // PRAGMAs por conexão que o C# consegue aplicar na abertura.
-            cmd.CommandText = "PRAGMA synchronous = NORMAL;";
-            await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            await conn.OpenAsync(ct).ConfigureAwait(false);
+            await using (var cmd = conn.CreateCommand())
+            {
+                // PRAGMAs por conexão que o C# consegue aplicar na abertura.
+                cmd.CommandText = "PRAGMA synchronous = NORMAL;";
+                await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            }
+            return conn;
         }
-        return conn;
+        catch
+        {
+            // Sem pooling, a conexão que falhou fecharia o arquivo só na coleta de lixo.
+            await conn.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 
     /// <summary>Cria ou atualiza o schema se necessário (idempotente).</summary>

@@ -70,9 +70,9 @@ namespace Networmonitor.ViewModels
             // persist the same state back through AlternarAtivoAsync.
             _ativo = cfg.IsActive;
             OnPropertyChanged(nameof(IsActive));
-            // An inactive monitor shows no stored result: its last status, value and latency are
-            // ignored until it is switched back on.
-            if (!cfg.IsActive) { DefinirInativo(); return; }
+            // An inactive monitor shows no stored result but the time of its last check: its last
+            // status, value and latency are ignored until it is switched back on.
+            if (!cfg.IsActive) { LastCheckText = FormatarData(cfg.LastCheckAt); DefinirInativo(); return; }
             Status = cfg.LastStatus;
             StatusText = TextoDoEstado(cfg.LastStatus, cfg.LastMessage);
             StatusDetail = cfg.LastMessage;

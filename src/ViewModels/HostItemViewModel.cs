@@ -63,10 +63,11 @@ public sealed partial class HostItemViewModel : ObservableObject
         _ativo = host.IsActive;
         OnPropertyChanged(nameof(IsActive));
 
-        // An inactive host ignores the stored status and latency. LastCheckText is kept, so the
-        // time of the last check stays visible.
+        // An inactive host ignores the stored status and latency. LastCheckText still takes the
+        // stored time, so the time of the last check stays visible.
         if (!host.IsActive)
         {
+            LastCheckText = FormatarData(host.LastCheckAt);
             DefinirInativo();
             return;
         }
