@@ -72,7 +72,8 @@ namespace Networmonitor.ViewModels
             OnPropertyChanged(nameof(IsActive));
             // An inactive monitor shows no stored result but the time of its last check: its last
             // status, value and latency are ignored until it is switched back on.
-            if (!cfg.IsActive) { LastCheckText = FormatarData(cfg.LastCheckAt); DefinirInativo(); return; }
+            LastCheckText = FormatarData(cfg.LastCheckAt);
+            if (!cfg.IsActive) { DefinirInativo(); return; }
             Status = cfg.LastStatus;
             StatusText = TextoDoEstado(cfg.LastStatus, cfg.LastMessage);
             StatusDetail = cfg.LastMessage;
@@ -80,7 +81,6 @@ namespace Networmonitor.ViewModels
             // whatever the machine locale.
             ValueText = cfg.LastValue?.ToString(CultureInfo.InvariantCulture) ?? "—";
             LatencyText = cfg.LastLatencyMs is { } lat ? $"{lat} ms" : "—";
-            LastCheckText = FormatarData(cfg.LastCheckAt);
         }
 
         public void Aplicar(DbCheckResult r, DateTime quando)

@@ -63,11 +63,11 @@ public sealed partial class HostItemViewModel : ObservableObject
         _ativo = host.IsActive;
         OnPropertyChanged(nameof(IsActive));
 
-        // An inactive host ignores the stored status and latency. LastCheckText still takes the
-        // stored time, so the time of the last check stays visible.
+        // An inactive host ignores the stored status and latency. LastCheckText takes the stored
+        // time either way, so the time of the last check stays visible.
+        LastCheckText = FormatarData(host.LastCheckAt);
         if (!host.IsActive)
         {
-            LastCheckText = FormatarData(host.LastCheckAt);
             DefinirInativo();
             return;
         }
@@ -76,7 +76,6 @@ public sealed partial class HostItemViewModel : ObservableObject
         StatusText = TextoPadrao(host.LastStatus);
         StatusDetail = "";
         LatencyText = host.LastLatencyMs is long ms ? $"{ms} ms" : "—";
-        LastCheckText = FormatarData(host.LastCheckAt);
     }
 
     /// <summary>Aplica o resultado de uma checagem recém-feita.</summary>
